@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace RetirementPlanner.Views;
+
+public partial class TaxRmdView : UserControl
+{
+    public TaxRmdView()
+    {
+        InitializeComponent();
+    }
+}
