@@ -160,6 +160,7 @@ public static class ProjectionSnapshotBuilder
             {
                 var f when f.Equals("Annual", StringComparison.OrdinalIgnoreCase) => amount,
                 var f when f.Equals("Quarterly", StringComparison.OrdinalIgnoreCase) => amount * 4m,
+                var f when f.Equals("Semi-annual", StringComparison.OrdinalIgnoreCase) => amount * 2m,
                 var f when f.Equals("Weekly", StringComparison.OrdinalIgnoreCase) => amount * 52m,
                 _ => amount * 12m
             };

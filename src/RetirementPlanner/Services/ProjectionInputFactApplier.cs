@@ -309,6 +309,7 @@ public static class ProjectionInputFactApplier
 
         return freq.Equals("Annual", StringComparison.OrdinalIgnoreCase) ? amount
             : freq.Equals("Quarterly", StringComparison.OrdinalIgnoreCase) ? amount * 4m
+            : freq.Equals("Semi-annual", StringComparison.OrdinalIgnoreCase) ? amount * 2m
             : amount * 12m;
     }
 
@@ -319,6 +320,8 @@ public static class ProjectionInputFactApplier
             return annual;
         if (freq.Equals("Quarterly", StringComparison.OrdinalIgnoreCase))
             return decimal.Round(annual / 4m, 0, MidpointRounding.AwayFromZero);
+        if (freq.Equals("Semi-annual", StringComparison.OrdinalIgnoreCase))
+            return decimal.Round(annual / 2m, 0, MidpointRounding.AwayFromZero);
 
         return decimal.Round(annual / 12m, 0, MidpointRounding.AwayFromZero);
     }

@@ -34,10 +34,10 @@ public sealed class PersonEditorViewModel : ObservableObject
     /// <summary>Ages 40-100 in ascending order — the full range of selectable retirement ages.</summary>
     public IReadOnlyList<int> RetirementAges { get; } = Enumerable.Range(40, 61).ToList();
 
-    public PersonEditorViewModel(string header, bool isRequired)
+    public PersonEditorViewModel(string header, bool isPrimary)
     {
         Header = header;
-        _isRequired = isRequired;
+        _isRequired = isPrimary;
         _selectedMonth = Months[0];
     }
 

@@ -10,11 +10,11 @@ public abstract class PlannerSectionViewModel : ObservableObject
 {
     private bool _isSelectable = true;
 
-    protected PlannerSectionViewModel(string title, string subtitle, string glyph)
+    protected PlannerSectionViewModel(string title, string subtitle, string icon)
     {
         Title = title;
         Subtitle = subtitle;
-        Glyph = glyph;
+        Glyph = icon;
     }
 
     public string Title { get; }
