@@ -26,6 +26,10 @@ public static class IncomeTaxCalculator
     internal static readonly BracketTable FederalMarriedJointly =
         new(FederalRates, [24_800m, 100_800m, 211_400m, 403_550m, 512_450m, 768_700m]);
 
+    /// <summary>Shown on the Tax / RMD tab only; projections file single or married filing jointly.</summary>
+    internal static readonly BracketTable FederalHeadOfHousehold =
+        new(FederalRates, [17_700m, 67_450m, 105_700m, 201_750m, 256_200m, 640_600m]);
+
     internal static readonly decimal[] NewYorkRates =
         [0.039m, 0.044m, 0.0515m, 0.054m, 0.059m, 0.0685m, 0.0965m, 0.103m, 0.109m];
 
