@@ -181,12 +181,12 @@ public partial class ProjectionTaxChart : UserControl
             PlotCanvas, rows, left, top, plotWidth, plotHeight,
             RetirementAge, RetirementAge.HasValue ? $"Retire ({RetirementAge.Value})" : null,
             SpouseRetirementAxisAge, SpouseRetirementLabelAge.HasValue ? $"Retire S ({SpouseRetirementLabelAge.Value})" : null,
-            Color.FromRgb(198, 40, 40), suppressHouseholdPairWhenCoincident: true);
+            Color.FromRgb(198, 40, 40), placeLeft: true);
         ProjectionChartMilestones.DrawPair(
             PlotCanvas, rows, left, top, plotWidth, plotHeight,
             SocialSecurityStartAge, SocialSecurityStartAge.HasValue ? $"SS ({SocialSecurityStartAge.Value})" : null,
             SpouseSocialSecurityAxisAge, SpouseSocialSecurityLabelAge.HasValue ? $"SS S ({SpouseSocialSecurityLabelAge.Value})" : null,
-            Color.FromRgb(239, 108, 0), suppressHouseholdPairWhenCoincident: false);
+            Color.FromRgb(239, 108, 0), placeLeft: false);
 
         DrawSeries(rows, left, top, plotWidth, plotHeight, maxTax, row => Math.Abs(row.FederalTax), Color.FromRgb(198, 40, 40), 1.8);
         DrawSeries(rows, left, top, plotWidth, plotHeight, maxTax, row => Math.Abs(row.StateTax), Color.FromRgb(21, 101, 192), 1.6);

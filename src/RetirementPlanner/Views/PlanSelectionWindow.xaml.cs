@@ -4,7 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using DALRIRIO.Licensing;
+using BMA.Licensing;
 using RetirementPlanner.Services;
 using RetirementPlanner.ViewModels;
 
@@ -29,8 +29,8 @@ public partial class PlanSelectionWindow : Window
         DataContext = viewModel;
         viewModel.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(PlanSelectionViewModel.IsCreateFormVisible)
-                && viewModel.IsCreateFormVisible)
+            if (e.PropertyName == nameof(PlanSelectionViewModel.IsCreating)
+                && viewModel.IsCreating)
             {
                 NewPlanNameBox.Focus();
                 NewPlanNameBox.SelectAll();

@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using RetirementPlanner.Helpers;
 using RetirementPlanner.Models;
 
 namespace RetirementPlanner.Views;
@@ -205,7 +204,7 @@ public partial class ProjectionBalanceChart : UserControl
             SpouseRetirementAxisAge,
             spouseRetireLabel,
             retireColor,
-            labelBelowAxis: true);
+            placeLeft: true);
 
         string? ssLabel = SocialSecurityStartAge is { } ssPrimaryLabel
             ? $"SS ({ssPrimaryLabel})"
@@ -225,7 +224,7 @@ public partial class ProjectionBalanceChart : UserControl
             SpouseSocialSecurityAxisAge,
             spouseSSLabel,
             socialSecurityColor,
-            labelBelowAxis: false);
+            placeLeft: false);
 
         var totalColor = Color.FromRgb(0x2E, 0x7D, 0x32);
         var taxableColor = Color.FromRgb(0x15, 0x65, 0xC0);

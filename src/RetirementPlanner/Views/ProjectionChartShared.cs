@@ -37,7 +37,7 @@ internal static class ProjectionChartHoverHelper
 
     /// <summary>Dashed vertical line + a dot at each series value along it.</summary>
     public static void DrawCrosshair(Canvas hoverCanvas, double x, double top, double plotHeight,
-                                     IEnumerable<(double Y, Color Color)> markers)
+                                     params IEnumerable<(double Y, Color Color)> markers)
     {
         hoverCanvas.Children.Clear();
         hoverCanvas.Children.Add(new Line

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -30,6 +31,16 @@ public partial class SelectPlanView : UserControl
         if (plans != null)
         {
             plans.PropertyChanged += OnPlansPropertyChanged;
+        }
+    }
+
+    private void OnPlansPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PlanSelectionViewModel.IsCreating)
+            && sender is PlanSelectionViewModel { IsCreating: true })
+        {
+            NewPlanNameBox.Focus();
+            NewPlanNameBox.SelectAll();
         }
     }
 
