@@ -33,7 +33,8 @@ public sealed class VaultTests
             general.Primary.LastName = "Smith";
             general.InflationText = "2.5";
             general.Apply(vault.Profile!);
-            await vault.SaveAsync();
+            // The shell blocks on SaveAsync while switching plans, so it must finish on the calling thread.
+            Assert.True(vault.SaveAsync().IsCompletedSuccessfully);
             Assert.NotNull(vault.Profile!.LastSavedUtc);
             Assert.DoesNotContain("Smith", Encoding.UTF8.GetString(File.ReadAllBytes(_path)));
 

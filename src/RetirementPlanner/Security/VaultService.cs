@@ -49,7 +49,7 @@ public sealed class VaultService : IDisposable
         await UseNewPasswordAsync(password).ConfigureAwait(false);
         Profile = new PlannerProfile();
         RecoveredFromBackup = false;
-        await WriteAsync().ConfigureAwait(false);
+        Write();
     }
 
     public async Task UnlockAsync(SecureString password)
@@ -76,7 +76,11 @@ public sealed class VaultService : IDisposable
         }
     }
 
-    public async Task SaveAsync()
+    /// <summary>
+    /// Writes synchronously and returns a completed task: the shell blocks on this call when it saves
+    /// before switching plans, so it must not wait for the UI thread.
+    /// </summary>
+    public Task SaveAsync()
     {
         if (!IsUnlocked)
         {
@@ -84,7 +88,8 @@ public sealed class VaultService : IDisposable
         }
 
         Profile!.LastSavedUtc = DateTimeOffset.UtcNow;
-        await WriteAsync().ConfigureAwait(false);
+        Write();
+        return Task.CompletedTask;
     }
 
     public async Task ChangePasswordAsync(SecureString currentPassword, SecureString newPassword)
@@ -102,7 +107,7 @@ public sealed class VaultService : IDisposable
 
         RequireLength(newPassword);
         await UseNewPasswordAsync(newPassword).ConfigureAwait(false);
-        await WriteAsync().ConfigureAwait(false);
+        Write();
         // The backup would still open under the old password: keep it under the new one too.
         File.Copy(VaultPath, BackupPath, overwrite: true);
     }
@@ -187,7 +192,7 @@ public sealed class VaultService : IDisposable
         Profile = profile ?? throw new VaultFormatException("The plan file is empty.");
     }
 
-    private async Task WriteAsync()
+    private void Write()
     {
         var header = new byte[HeaderSize];
         Magic.CopyTo(header, 0);
@@ -207,13 +212,13 @@ public sealed class VaultService : IDisposable
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(VaultPath))!);
         var temporary = VaultPath + ".tmp";
-        await using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
+        using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            await stream.WriteAsync(header).ConfigureAwait(false);
-            await stream.WriteAsync(nonce).ConfigureAwait(false);
-            await stream.WriteAsync(tag).ConfigureAwait(false);
-            await stream.WriteAsync(cipher).ConfigureAwait(false);
-            await stream.FlushAsync().ConfigureAwait(false);
+            stream.Write(header);
+            stream.Write(nonce);
+            stream.Write(tag);
+            stream.Write(cipher);
+            stream.Flush(flushToDisk: true);
         }
 
         if (File.Exists(VaultPath))
