@@ -7,9 +7,17 @@ using static RetirementPlanner.Tests.TestSetup;
 
 namespace RetirementPlanner.Tests;
 
-public sealed class ReportTests
+public sealed class ReportTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "retirement-planner-reports-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_folder))
+        {
+            Directory.Delete(_folder, recursive: true);
+        }
+    }
 
     /// <summary>Reads a written PDF, checking its header, trailer and that startxref points at the xref table.</summary>
     private static string ReadPdf(string path)

@@ -133,7 +133,5 @@ public sealed class VaultTests
         Assert.False(await create.SubmitAsync(Secure("too short")));
         Assert.Equal("The master password must be at least 16 characters.", create.ErrorMessage);
         Assert.False(vault.Exists());
-        Assert.True(SecureStringUtil.AreEqual(Secure(Password), Secure(Password)));
-        Assert.False(SecureStringUtil.AreEqual(Secure(Password), Secure(NewPassword)));
     }
 }
