@@ -59,10 +59,7 @@ public sealed class LicenseService
 
     public void CloseHostIfTestKeyBlocked()
     {
-        if (TestKeyBlocked)
-        {
-            System.Windows.Application.Current?.Shutdown();
-        }
+        // There is no test key here, so nothing ever blocks the host.
     }
 
     private LicenseStatus Refused() => new()

@@ -68,7 +68,6 @@ public sealed class VaultService : IDisposable
             }
             catch (Exception ex) when (ex is VaultFormatException or InvalidMasterPasswordException)
             {
-                Lock();
                 throw new VaultFormatException(damaged.Message + " No usable backup was found.", damaged);
             }
 
