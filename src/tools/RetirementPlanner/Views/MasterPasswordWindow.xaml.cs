@@ -69,17 +69,13 @@ public partial class MasterPasswordWindow : Window
         // Keep the window open on a wrong password so the user can retry.
         if (_viewModel.IsUnlockMode)
         {
-            PasswordInput.Clear();
+            PasswordInput.SelectAll();
             PasswordInput.Focus();
         }
         else if (_viewModel.IsChangeMode)
         {
-            CurrentPasswordInput.Clear();
+            CurrentPasswordInput.SelectAll();
             CurrentPasswordInput.Focus();
-            _viewModel.UpdateFrom(
-                PasswordInput.SecurePassword,
-                ConfirmInput.SecurePassword,
-                CurrentPasswordInput.SecurePassword);
         }
     }
 
