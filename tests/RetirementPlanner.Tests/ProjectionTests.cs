@@ -18,6 +18,10 @@ public sealed class ProjectionTests
         Assert.Equal(DateTime.Today.Year, rows[0].CalendarYear);
         Assert.Null(rows[0].RothConversion);
         Assert.Equal(50_000m, rows[0].TaxableInvestments);
+        Assert.Equal(600_000m, rows[0].FinancialAssetsTotal);
+        var markedTaxable = SampleProfile();
+        markedTaxable.FinancialAssets[2].IsTaxable = true;
+        Assert.Equal(500_000m, ProjectionEngine.Build(markedTaxable)[0].TaxableBalance);
 
         var conversionYear = rows[1];
         Assert.Equal(20_000m, conversionYear.RothConversion);
@@ -25,7 +29,8 @@ public sealed class ProjectionTests
         Assert.Equal(-915m, conversionYear.StateTax);
         Assert.Equal(12.0m, conversionYear.FederalTaxBracketPercent);
         Assert.Equal(30_400m, conversionYear.TaxBracketRemaining);
-        Assert.Equal(Math.Round((150_000m * 1.045m + 20_000m) * 1.045m, 0, MidpointRounding.AwayFromZero), rows[2].NonTaxableBalance);
+        Assert.Equal(conversionYear.Expenses + conversionYear.TotalTax, conversionYear.NetSavings);
+        Assert.Equal(Math.Round((100_000m * 1.045m + 20_000m) * 1.045m, 0, MidpointRounding.AwayFromZero), rows[2].NonTaxableBalance);
 
         var firstRmd = rows[2];
         Assert.Equal(27.4m, firstRmd.RmdMultiplier);
@@ -74,6 +79,12 @@ public sealed class ProjectionTests
         Assert.Equal("6.0", ((GeneralSectionViewModel)sections[0]).AverageAnnualInterestText);
         Assert.Equal(530_000m, projection.Rows[1].TaxableBalance);
         Assert.Contains("Growth 6.0%", projection.StatusMessage);
+
+        var general = (GeneralSectionViewModel)sections[0];
+        general.AverageAnnualInterestText = "4.25";
+        projection.Refresh();
+        Assert.Equal(4.25m, profile.AverageAnnualInterestRatePercent);
+        Assert.Equal("4.25", general.AverageAnnualInterestText);
     }
 
     [Fact]

@@ -152,7 +152,8 @@ public static class ProjectionEngine
             decimal totalTaxSigned = federalTaxSigned + stateTaxSigned;
 
             decimal netSavings = RoundMoney(
-                taxableIncomeTotal +
+                taxableIncomeTotal -
+                rothConversionToRoth +
                 expensesSigned +
                 totalTaxSigned);
 
@@ -299,9 +300,9 @@ public static class ProjectionEngine
                     $"Federal {Money(federalTaxSigned)} + State {Money(stateTaxSigned)} = {Money(totalTaxSigned)}.\n" +
                     "Taxes are shown as negative outflows.",
                 NetSavingsTip =
-                    "Formula used: Income (t) + Expenses + Total Tax\n" +
+                    "Formula used: Income (t) − ROTH Conv kept in ROTH + Expenses + Total Tax\n" +
                     "(Expenses and Total Tax are negative outflows)\n" +
-                    $"= {Money(taxableIncomeTotal)} + {Money(expensesSigned)} + {Money(totalTaxSigned)} = {Money(netSavings)}.",
+                    $"= {Money(taxableIncomeTotal)} − {Money(rothConversionToRoth)} + {Money(expensesSigned)} + {Money(totalTaxSigned)} = {Money(netSavings)}.",
                 EffectiveTaxRateTip = BuildEffectiveTaxRateTip(
                     taxableIncomeForTax,
                     federalTax,
@@ -399,7 +400,8 @@ public static class ProjectionEngine
     /// <summary>
     /// Taxable bucket: Traditional IRA, SEP IRA, 401(k) (including Solo 401(k) and 401(k)), and Traditional 403(b).
     /// Roth IRA, Roth 401(k), and Roth 403(b) are excluded — they belong in the Roth/non-taxable bucket.
-    /// Any asset explicitly marked IsTaxable is also counted as taxable.
+    /// Any other retirement account explicitly marked IsTaxable is also counted as taxable.
+    /// Non-retirement assets (cash, CD, brokerage…) are left out: they are taxable investments.
     /// </summary>
     public static (decimal Taxable, decimal Roth) SplitRetirementBalances(PlannerProfile profile)
     {
@@ -409,7 +411,7 @@ public static class ProjectionEngine
         foreach (FinancialAssetInfo asset in profile.FinancialAssets)
         {
             decimal value = asset.Value ?? 0m;
-            if (value <= 0m)
+            if (value <= 0m || !IsRetirementAccount(asset.AssetType))
             {
                 continue;
             }
@@ -479,7 +481,7 @@ public static class ProjectionEngine
                 : "Beginning balance carried from prior year after adding Net Savings.\n",
             "Formula used: Invest (t) + Net Savings\n",
             $"= {Money(beginning)} + {Money(netSavings)} = {Money(next)} next year.\n",
-            "Net Savings = Income (t) − Expenses − Total Tax.");
+            "Net Savings = Income (t) − ROTH Conv kept in ROTH − Expenses − Total Tax.");
 
     private static string BuildEffectiveTaxRateTip(
         decimal taxableIncomeForTax,

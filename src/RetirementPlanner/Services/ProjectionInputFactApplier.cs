@@ -5,7 +5,7 @@ using RetirementPlanner.ViewModels;
 namespace RetirementPlanner.Services;
 
 /// <summary>
-/// Applies <see cref="ProjectionInputFactViewModel.EditText"/> back onto a <see cref="PlannerProfile"/>.
+/// Applies each edited <see cref="ProjectionInputFactViewModel.EditText"/> back onto a <see cref="PlannerProfile"/>.
 /// </summary>
 public static class ProjectionInputFactApplier
 {
@@ -16,7 +16,7 @@ public static class ProjectionInputFactApplier
 
         foreach (var fact in facts)
         {
-            if (fact.IsReadOnly)
+            if (fact.IsReadOnly || !fact.IsDirty)
                 continue;
 
             ApplyOne(fact.Key, fact.EditText, profile);

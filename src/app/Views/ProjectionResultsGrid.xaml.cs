@@ -32,6 +32,12 @@ public partial class ProjectionResultsGrid : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_displaySettings == null && DataContext is IProjectionDisplaySettings settings)
+        {
+            _displaySettings = settings;
+            settings.PropertyChanged += OnDisplaySettingsPropertyChanged;
+        }
+
         CaptureBaseColumnSizes();
         ApplyZoom(CurrentZoomScale());
     }

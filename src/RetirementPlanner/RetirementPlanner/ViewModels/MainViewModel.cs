@@ -230,7 +230,8 @@ public sealed class MainViewModel : ObservableObject
         }
 
         await SaveAsync();
-        StatusMessage = $"Snapshot saved: {snapshot.Name}";
+        if (!IsDirty)
+            StatusMessage = $"Snapshot saved: {snapshot.Name}";
     }
 
     private void OpenVaultFolder()

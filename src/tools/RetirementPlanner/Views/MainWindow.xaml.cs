@@ -111,8 +111,8 @@ public partial class MainWindow : Window
             return IntPtr.Zero;
         }
 
-        var screenX = (short)(lParam.ToInt32() & 0xFFFF);
-        var screenY = (short)((lParam.ToInt32() >> 16) & 0xFFFF);
+        var screenX = (short)(lParam.ToInt64() & 0xFFFF);
+        var screenY = (short)((lParam.ToInt64() >> 16) & 0xFFFF);
         var point = PointFromScreen(new Point(screenX, screenY));
         const double border = ResizeBorderDip;
         var width = ActualWidth;

@@ -186,6 +186,6 @@ public sealed class GeneralSectionViewModel : PlannerSectionViewModel
 
     private static string FormatPercent(decimal value)
     {
-        return value.ToString("0.0", CultureInfo.CurrentCulture);
+        return value.ToString(decimal.Round(value, 1) == value ? "0.0" : "G", CultureInfo.CurrentCulture);
     }
 }
