@@ -1,29 +1,24 @@
+using System;
 using System.Windows.Input;
 
 namespace RetirementPlanner.ViewModels;
 
-/// <summary>
-/// Minimal generic <see cref="ICommand"/> that forwards to delegates.
-/// </summary>
-public sealed class RelayCommand<T>(Action<T> execute, Func<T, bool>? canExecute = null) : ICommand
-    where T : class
+public sealed class RelayCommand : ICommand
 {
-    private readonly Action<T> _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-    private readonly Func<T, bool>? _canExecute = canExecute;
+    private readonly Action _execute;
+    private readonly Func<bool>? _canExecute;
+
+    public RelayCommand(Action execute, Func<bool>? canExecute = null)
+    {
+        _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+        _canExecute = canExecute;
+    }
 
     public event EventHandler? CanExecuteChanged;
 
-    public bool CanExecute(object? parameter)
-        => parameter is T item && (_canExecute?.Invoke(item) ?? true);
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
 
-    public void Execute(object? parameter)
-    {
-        if (parameter is T item)
-        {
-            _execute(item);
-        }
-    }
+    public void Execute(object? parameter) => _execute();
 
-    public void RaiseCanExecuteChanged()
-        => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 }
