@@ -66,11 +66,11 @@ public static class ProjectionEngine
 
             decimal afterRmd = Math.Max(0m, taxable - requiredRmd);
             decimal rothConversion = Math.Min(afterRmd, conversionRequested);
-            decimal trialElectiveTaxable = Math.Min(
+            decimal electiveTaxableWithdrawal = Math.Min(
                 Math.Max(0m, afterRmd - rothConversion),
                 InflatedAmount(electiveTaxable, electiveTaxableStartAge, age, inflationRate));
 
-            decimal spouseSocialSecurity = InflatedAmount(
+            decimal socialSecurity = InflatedAmount(
                 electiveSocialSecurity,
                 ssStartAge,
                 age,
@@ -95,13 +95,13 @@ public static class ProjectionEngine
             decimal taxableIncomeForTax =
                 requiredRmd +
                 rothConversion +
-                trialElectiveTaxable +
+                electiveTaxableWithdrawal +
                 earnedIncome;
 
             decimal taxableSocialSecurity = 0m;
-            if (spouseSocialSecurity > 0m && taxableIncomeForTax > 0m)
+            if (socialSecurity > 0m && taxableIncomeForTax > 0m)
             {
-                taxableSocialSecurity = RoundMoney(spouseSocialSecurity * 0.85m);
+                taxableSocialSecurity = RoundMoney(socialSecurity * 0.85m);
                 taxableIncomeForTax += taxableSocialSecurity;
             }
 
@@ -132,9 +132,9 @@ public static class ProjectionEngine
             decimal rothConversionToRoth = rothConversion;
             if (rothConversion > 0m && conversionTaxPercent > 0m)
             {
-                decimal taxWithoutConversion = Math.Max(0m, taxableIncomeForTax - rothConversion);
-                decimal federalTaxWithout = IncomeTaxCalculator.ComputeFederalTax(taxWithoutConversion, married);
-                decimal stateTaxWithout = IncomeTaxCalculator.ComputeStateTax(taxWithoutConversion, married);
+                decimal taxableIncomeWithoutConversion = Math.Max(0m, taxableIncomeForTax - rothConversion);
+                decimal federalTaxWithout = IncomeTaxCalculator.ComputeFederalTax(taxableIncomeWithoutConversion, married);
+                decimal stateTaxWithout = IncomeTaxCalculator.ComputeStateTax(taxableIncomeWithoutConversion, married);
                 decimal taxDueOnConversion = Math.Max(0m, totalTax - (federalTaxWithout + stateTaxWithout));
                 taxPaidFromConversion = RoundMoney(taxDueOnConversion * (conversionTaxPercent / 100m));
                 rothConversionToRoth = Math.Max(0m, RoundMoney(rothConversion - taxPaidFromConversion));
@@ -142,7 +142,7 @@ public static class ProjectionEngine
 
             decimal taxableIncomeTotal = RoundMoney(
                 earnedIncome +
-                trialElectiveTaxable +
+                electiveTaxableWithdrawal +
                 requiredRmd +
                 rothConversion);
 
@@ -168,7 +168,7 @@ public static class ProjectionEngine
                 taxableBalance,
                 requiredRmd,
                 rothConversion,
-                trialElectiveTaxable,
+                electiveTaxableWithdrawal,
                 interestRate,
                 profile.AverageAnnualInterestRatePercent);
 
@@ -203,8 +203,8 @@ public static class ProjectionEngine
                 TaxableBalance = taxableBalance,
                 RothConversion = NullIfZero(rothConversion),
                 RequiredRmdWithdrawal = NullIfZero(requiredRmd),
-                ElectiveTaxableWithdrawal = NullIfZero(trialElectiveTaxable),
-                ElectiveSocialSecurityWithdrawal = NullIfZero(spouseSocialSecurity),
+                ElectiveTaxableWithdrawal = NullIfZero(electiveTaxableWithdrawal),
+                ElectiveSocialSecurityWithdrawal = NullIfZero(socialSecurity),
                 NonTaxableBalance = nonTaxableBalance,
                 ElectiveNonTaxableWithdrawal = NullIfZero(electiveNonTaxableWithdrawal),
                 TaxableInvestments = taxableInvestmentsBeginning,
@@ -244,8 +244,8 @@ public static class ProjectionEngine
                     age,
                     inflationRate,
                     requested: InflatedAmount(electiveTaxable, electiveTaxableStartAge, age, inflationRate),
-                    taken: trialElectiveTaxable,
-                    capped: trialElectiveTaxable < InflatedAmount(
+                    taken: electiveTaxableWithdrawal,
+                    capped: electiveTaxableWithdrawal < InflatedAmount(
                         electiveTaxable,
                         electiveTaxableStartAge,
                         age,
@@ -255,7 +255,7 @@ public static class ProjectionEngine
                     ssStartAge,
                     age,
                     ssColaRate,
-                    spouseSocialSecurity,
+                    socialSecurity,
                     profile.SocialSecurityColaPercent),
                 NonTaxableBalanceTip = BuildNonTaxableBalanceTip(
                     nonTaxableBalance,
@@ -284,13 +284,13 @@ public static class ProjectionEngine
                     expensesSigned),
                 TaxableIncomeTip =
                     $"Income (t) = earned income {Money(earnedIncome)} + " +
-                    $"Trad w/d (t) {Money(trialElectiveTaxable)} + RMD w/d (t) {Money(requiredRmd)} + " +
+                    $"Trad w/d (t) {Money(electiveTaxableWithdrawal)} + RMD w/d (t) {Money(requiredRmd)} + " +
                     $"ROTH Conv (t) {Money(rothConversion)} = {Money(taxableIncomeTotal)}." +
                     earnedIncomeNote,
                 FederalTaxTip =
                     $"Federal income tax ({filingStatus}) on taxable income {Money(taxableIncomeForTax)}.\n" +
                     $"Taxable income = RMD w/d (t) {Money(requiredRmd)} + ROTH Conv (t) {Money(rothConversion)} + " +
-                    $"Trad w/d (t) {Money(trialElectiveTaxable)} + taxable SS {Money(taxableSocialSecurity)} + earned income {Money(earnedIncome)}.\n" +
+                    $"Trad w/d (t) {Money(electiveTaxableWithdrawal)} + taxable SS {Money(taxableSocialSecurity)} + earned income {Money(earnedIncome)}.\n" +
                     "Taxable SS uses 85% of SS when other ordinary income exists.\n" +
                     $"Shown as an outflow: {Money(federalTaxSigned)}.",
                 StateTaxTip =
@@ -319,7 +319,7 @@ public static class ProjectionEngine
                     federalAnalysis)
             });
 
-            taxable = Math.Max(0m, taxable - requiredRmd - rothConversion - trialElectiveTaxable);
+            taxable = Math.Max(0m, taxable - requiredRmd - rothConversion - electiveTaxableWithdrawal);
             roth = Math.Max(0m, roth - electiveNonTaxableWithdrawal + rothConversionToRoth);
 
             taxable = RoundMoney(taxable * (1m + interestRate));

@@ -146,7 +146,7 @@ public static class ProjectionInputFactApplier
                 break;
 
             case ProjectionFactKey.TaxableWd:
-                ApplyWithdrawal(raw,
+                ParseWithdrawal(raw,
                     out decimal? taxableAmt,
                     out int? taxableAge);
                 profile.InitialTaxableWithdrawalAmount = taxableAmt;
@@ -154,7 +154,7 @@ public static class ProjectionInputFactApplier
                 break;
 
             case ProjectionFactKey.NonTaxableWd:
-                ApplyWithdrawal(raw,
+                ParseWithdrawal(raw,
                     out decimal? nonAmt,
                     out int? nonAge);
                 profile.InitialNonTaxableWithdrawalAmount = nonAmt;
@@ -366,7 +366,7 @@ public static class ProjectionInputFactApplier
                && !type.Contains("Retirement", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static void ApplyWithdrawal(string raw,
+    private static void ParseWithdrawal(string raw,
         out decimal? amount,
         out int? age)
     {

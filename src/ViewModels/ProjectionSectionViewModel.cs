@@ -597,11 +597,11 @@ public sealed class ProjectionSectionViewModel : PlannerSectionViewModel, IProje
             return "—";
         }
 
-        if (age is not { } retireAge)
+        if (age is not { } withdrawalAge)
         {
             return Money(amount.Value);
         }
 
-        return $"{Money(amount.Value)} @ {retireAge}";
+        return $"{Money(amount.Value)} @ {withdrawalAge}";
     }
 }

@@ -206,11 +206,11 @@ public partial class ProjectionBalanceChart : UserControl
             retireColor,
             placeLeft: true);
 
-        string? ssLabel = SocialSecurityStartAge is { } ssPrimaryLabel
-            ? $"SS ({ssPrimaryLabel})"
+        string? ssLabel = SocialSecurityStartAge is { } ssAge
+            ? $"SS ({ssAge})"
             : null;
-        string? spouseSSLabel = SpouseSocialSecurityLabelAge is { } ssSpouseLabel
-            ? $"SS S ({ssSpouseLabel})"
+        string? spouseSSLabel = SpouseSocialSecurityLabelAge is { } spouseSsAge
+            ? $"SS S ({spouseSsAge})"
             : null;
         ProjectionChartMilestones.DrawPair(
             PlotCanvas,

@@ -39,8 +39,8 @@ internal static class ProjectionChartMilestones
         // draw as one line carrying every caption.
         if (ages.Count == 1 || (ages.Count == 2 && ages[1] - ages[0] <= 1 && CaptionsShareMilestoneAge(entries)))
         {
-            int pa = primaryAxisAge is { } p && entries.Any(e => e.Age == p) ? p : ages[0];
-            DrawLineWithCallouts(canvas, rows, left, top, plotWidth, plotHeight, pa,
+            int lineAge = primaryAxisAge is { } p && entries.Any(e => e.Age == p) ? p : ages[0];
+            DrawLineWithCallouts(canvas, rows, left, top, plotWidth, plotHeight, lineAge,
                                  entries.Select(e => e.Caption).Distinct().ToList(), color, placeLeft);
             return;
         }

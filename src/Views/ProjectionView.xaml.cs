@@ -74,10 +74,10 @@ public partial class ProjectionView : UserControl
             return;
         }
 
-        string lastName = string.IsNullOrWhiteSpace(workbench.General.Primary.LastName)
+        string householdName = string.IsNullOrWhiteSpace(workbench.General.Primary.LastName)
             ? "Retirement Plan"
             : workbench.General.Primary.LastName.Trim() + " Household";
-        string safeApplicantName = string.Concat(lastName.Select(character =>
+        string safeHouseholdName = string.Concat(householdName.Select(character =>
             Path.GetInvalidFileNameChars().Contains(character) ? '_' : character));
 
         var dialog = new SaveFileDialog
@@ -86,7 +86,7 @@ public partial class ProjectionView : UserControl
             Filter = "PDF document (*.pdf)|*.pdf",
             DefaultExt = ".pdf",
             AddExtension = true,
-            FileName = $"{safeApplicantName} Projection Report {System.DateTime.Today:yyyy-MM-dd}.pdf"
+            FileName = $"{safeHouseholdName} Projection Report {System.DateTime.Today:yyyy-MM-dd}.pdf"
         };
 
         if (dialog.ShowDialog(Window.GetWindow(this)) != true)
@@ -97,7 +97,7 @@ public partial class ProjectionView : UserControl
         try
         {
             PlannerProfile profile = workbench.CaptureProfileForReport();
-            ProjectionPdfReportService.Create(dialog.FileName, profile, projection.Rows.ToList(), lastName);
+            ProjectionPdfReportService.Create(dialog.FileName, profile, projection.Rows.ToList(), householdName);
             workbench.SetStatusMessage($"Projection report saved: {Path.GetFileName(dialog.FileName)}");
             MessageBox.Show($"Projection report saved to:\n{dialog.FileName}", "Report created",
                 MessageBoxButton.OK, MessageBoxImage.Information);
