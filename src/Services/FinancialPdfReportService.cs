@@ -332,8 +332,8 @@ public static class FinancialPdfReportService
     private static StringBuilder NewPage(string household, string title)
     {
         var page = new StringBuilder();
-        page.AppendLine("0.965 0.973 0.984 rg 0 0 792 612 re f");
-        page.AppendLine("0.086 0.137 0.227 rg 0 535 792 77 re f");
+        page.AppendLine($"0.965 0.973 0.984 rg 0 0 {F(PageWidth)} {F(PageHeight)} re f");
+        page.AppendLine($"0.086 0.137 0.227 rg 0 535 {F(PageWidth)} 77 re f");
         DrawText(page, Margin, 574, 19, "F2", "RETIREMENT PLANNER", "1 1 1");
         DrawText(
             page,
@@ -355,7 +355,7 @@ public static class FinancialPdfReportService
 
     private static void DrawFinancialHeader(StringBuilder page, ref double y)
     {
-        page.AppendLine($"0.086 0.137 0.227 rg 42 {F(y - 6)} 708 21 re f");
+        page.AppendLine($"0.086 0.137 0.227 rg {F(Margin)} {F(y - 6)} 708 21 re f");
         DrawText(page, 48, y, 8, "F2", "ASSET TYPE", "1 1 1");
         DrawText(page, 210, y, 8, "F2", "VALUE", "1 1 1");
         DrawText(page, 275, y, 8, "F2", "TAXABLE", "1 1 1");
@@ -367,7 +367,7 @@ public static class FinancialPdfReportService
 
     private static void DrawPhysicalHeader(StringBuilder page, ref double y)
     {
-        page.AppendLine($"0.086 0.137 0.227 rg 42 {F(y - 6)} 708 21 re f");
+        page.AppendLine($"0.086 0.137 0.227 rg {F(Margin)} {F(y - 6)} 708 21 re f");
         DrawText(page, 48, y, 8, "F2", "TYPE", "1 1 1");
         DrawText(page, 165, y, 8, "F2", "DESCRIPTION", "1 1 1");
         DrawText(page, 350, y, 8, "F2", "VALUE", "1 1 1");
@@ -378,7 +378,7 @@ public static class FinancialPdfReportService
 
     private static void DrawLiabilityHeader(StringBuilder page, ref double y)
     {
-        page.AppendLine($"0.086 0.137 0.227 rg 42 {F(y - 6)} 708 21 re f");
+        page.AppendLine($"0.086 0.137 0.227 rg {F(Margin)} {F(y - 6)} 708 21 re f");
         DrawText(page, 48, y, 8, "F2", "TYPE", "1 1 1");
         DrawText(page, 190, y, 8, "F2", "RATE", "1 1 1");
         DrawText(page, 300, y, 8, "F2", "BALANCE", "1 1 1");
@@ -390,7 +390,7 @@ public static class FinancialPdfReportService
 
     private static void DrawRowBackground(StringBuilder page, double y)
     {
-        page.AppendLine($"1 1 1 rg 42 {F(y - 7)} 708 22 re f");
+        page.AppendLine($"1 1 1 rg {F(Margin)} {F(y - 7)} 708 22 re f");
     }
 
     private static void AddFooter(StringBuilder page, int pageNumber)
@@ -461,28 +461,28 @@ public static class FinancialPdfReportService
             $"<< /Type /Pages /Count {pageIds.Count} /Kids [{string.Join(" ", pageIds.Select(n => $"{n} 0 R"))}] >>";
 
         using var output = new MemoryStream();
-        WriteAscii(output, "%PDF-1.4\n%âãÏÓ\n");
+        WriteLatin1(output, "%PDF-1.4\n%âãÏÓ\n");
 
         var offsets = new List<long> { 0 };
         for (var i = 0; i < objects.Count; i++)
         {
             offsets.Add(output.Position);
-            WriteAscii(output, $"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+            WriteLatin1(output, $"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
         }
 
         var xref = output.Position;
-        WriteAscii(output, $"xref\n0 {objects.Count + 1}\n");
-        WriteAscii(output, "0000000000 65535 f \n");
+        WriteLatin1(output, $"xref\n0 {objects.Count + 1}\n");
+        WriteLatin1(output, "0000000000 65535 f \n");
         foreach (var offset in offsets.Skip(1))
-            WriteAscii(output, $"{offset:0000000000} 00000 n \n");
+            WriteLatin1(output, $"{offset:0000000000} 00000 n \n");
 
-        WriteAscii(output, $"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        WriteLatin1(output, $"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
 
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, output.ToArray());
     }
 
-    private static void WriteAscii(Stream stream, string value)
+    private static void WriteLatin1(Stream stream, string value)
     {
         var bytes = Encoding.Latin1.GetBytes(value);
         stream.Write(bytes);

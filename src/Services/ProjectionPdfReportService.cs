@@ -226,7 +226,7 @@ public static class ProjectionPdfReportService
 
         var chartLeft = left + 28;
         var chartWidth = right - chartLeft;
-        var chartHalf = chartTop - chartBottom;
+        var chartHeight = chartTop - chartBottom;
         page.AppendLine("0.90 0.92 0.94 RG");
         page.AppendLine($"{F(chartLeft)} {F(chartBottom)} m {F(right)} {F(chartBottom)} l S");   // x axis
         page.AppendLine($"{F(chartLeft)} {F(chartBottom)} m {F(chartLeft)} {F(chartTop)} l S");   // y axis
@@ -237,28 +237,28 @@ public static class ProjectionPdfReportService
         for (var step = 0; step <= 4; step++)
         {
             var fraction = step / 4.0;
-            var gridY = chartBottom + chartHalf * fraction;
+            var gridY = chartBottom + chartHeight * fraction;
             page.AppendLine("0.90 0.92 0.94 RG");
             page.AppendLine($"{F(chartLeft)} {F(gridY)} m {F(right)} {F(gridY)} l S");
             DrawTextRight(page, chartLeft - 2, gridY - 2, 6, "F1", FormatAxisMoney((decimal)(maxValue * fraction)), "0.36 0.41 0.47");
         }
 
-        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHalf, maxValue, row => (double)row.FinancialAssetsTotal, "0.18 0.49 0.20", 1.4);
-        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHalf, maxValue, row => (double)row.TaxableBalance, "0.08 0.40 0.75", 1.2);
-        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHalf, maxValue, row => (double)row.NonTaxableBalance, "0.42 0.11 0.60", 1.2);
-        DrawPdfMilestone(page, rows, retirementAge, chartLeft, chartBottom, chartWidth, chartHalf, "0.78 0.16 0.16", $"Retirement ({retirementAge})");
+        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHeight, maxValue, row => (double)row.FinancialAssetsTotal, "0.18 0.49 0.20", 1.4);
+        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHeight, maxValue, row => (double)row.TaxableBalance, "0.08 0.40 0.75", 1.2);
+        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHeight, maxValue, row => (double)row.NonTaxableBalance, "0.42 0.11 0.60", 1.2);
+        DrawPdfMilestone(page, rows, retirementAge, chartLeft, chartBottom, chartWidth, chartHeight, "0.78 0.16 0.16", $"Retirement ({retirementAge})");
         if (socialSecurityStartAge is { } ss)
         {
-            DrawPdfMilestone(page, rows, ss, chartLeft, chartBottom, chartWidth, chartHalf, "0.93 0.42 0.01", $"SS ({ss})");
+            DrawPdfMilestone(page, rows, ss, chartLeft, chartBottom, chartWidth, chartHeight, "0.93 0.42 0.01", $"SS ({ss})");
         }
 
         // X tick labels: calendar year above, age below, every few years so they don't collide.
-        var step2 = rows.Count <= 10 ? 2 : 5;
-        for (var index = 0; index < rows.Count; index += step2)
+        var labelStep = rows.Count <= 10 ? 2 : 5;
+        for (var index = 0; index < rows.Count; index += labelStep)
         {
-            var recordX = chartLeft + chartWidth * (rows.Count == 1 ? 0.5 : (double)index / (rows.Count - 1));
-            DrawText(page, recordX - 10, chartBottom - 12, 6, "F1", rows[index].CalendarYear.ToString(CultureInfo.InvariantCulture), "0.36 0.41 0.47");
-            DrawText(page, recordX - 12, chartBottom - 22, 6, "F1", $"Age {rows[index].Age}", "0.36 0.41 0.47");
+            var tickX = chartLeft + chartWidth * (rows.Count == 1 ? 0.5 : (double)index / (rows.Count - 1));
+            DrawText(page, tickX - 10, chartBottom - 12, 6, "F1", rows[index].CalendarYear.ToString(CultureInfo.InvariantCulture), "0.36 0.41 0.47");
+            DrawText(page, tickX - 12, chartBottom - 22, 6, "F1", $"Age {rows[index].Age}", "0.36 0.41 0.47");
         }
     }
 
@@ -284,7 +284,7 @@ public static class ProjectionPdfReportService
         var chartLeft = left + 28;
         var chartRight = right - rightAxisMargin;
         var chartWidth = chartRight - chartLeft;
-        var chartHalf = chartTop - chartBottom;
+        var chartHeight = chartTop - chartBottom;
 
         page.AppendLine("0.90 0.92 0.94 RG");
         page.AppendLine($"{F(chartLeft)} {F(chartBottom)} m {F(chartRight)} {F(chartBottom)} l S");   // x axis
@@ -298,7 +298,7 @@ public static class ProjectionPdfReportService
         for (var step = 0; step <= 4; step++)
         {
             var fraction = step / 4.0;
-            var gridY = chartBottom + chartHalf * fraction;
+            var gridY = chartBottom + chartHeight * fraction;
             page.AppendLine("0.90 0.92 0.94 RG");
             page.AppendLine($"{F(chartLeft)} {F(gridY)} m {F(chartRight)} {F(gridY)} l S");
             DrawTextRight(page, chartLeft - 2, gridY - 2, 6, "F1", FormatAxisMoney((decimal)(maxValue * fraction)), "0.36 0.41 0.47");
@@ -306,15 +306,15 @@ public static class ProjectionPdfReportService
             DrawText(page, chartRight + 2, gridY - 2, 6, "F1", $"{bracketScale * fraction:0}%", "0.85 0.65 0.15");
         }
 
-        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHalf, maxValue, row => (double)Math.Abs(row.FederalTax), "0.78 0.16 0.16", 1.2);                     // Federal
-        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHalf, maxValue, row => (double)Math.Abs(row.StateTax), "0.08 0.40 0.75", 1.1);                       // State
-        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHalf, maxValue, row => (double)Math.Abs(row.TotalTax), "0.27 0.35 0.39", 1.4);                       // Total Tax
-        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHalf, bracketScale, row => (double)(row.FederalTaxBracketPercent ?? 0m), "0.85 0.65 0.15", 1.3);  // Tax [b] on rightward scale
+        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHeight, maxValue, row => (double)Math.Abs(row.FederalTax), "0.78 0.16 0.16", 1.2);                     // Federal
+        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHeight, maxValue, row => (double)Math.Abs(row.StateTax), "0.08 0.40 0.75", 1.1);                       // State
+        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHeight, maxValue, row => (double)Math.Abs(row.TotalTax), "0.27 0.35 0.39", 1.4);                       // Total Tax
+        DrawPdfSeries(page, rows, chartLeft, chartBottom, chartWidth, chartHeight, bracketScale, row => (double)(row.FederalTaxBracketPercent ?? 0m), "0.85 0.65 0.15", 1.3);  // Tax [b] on rightward scale
 
-        DrawPdfMilestone(page, rows, retirementAge, chartLeft, chartBottom, chartWidth, chartHalf, "0.78 0.16 0.16", $"Retirement ({retirementAge})");
+        DrawPdfMilestone(page, rows, retirementAge, chartLeft, chartBottom, chartWidth, chartHeight, "0.78 0.16 0.16", $"Retirement ({retirementAge})");
         if (socialSecurityStartAge is { } ss)
         {
-            DrawPdfMilestone(page, rows, ss, chartLeft, chartBottom, chartWidth, chartHalf, "0.93 0.42 0.01", $"SS ({ss})");
+            DrawPdfMilestone(page, rows, ss, chartLeft, chartBottom, chartWidth, chartHeight, "0.93 0.42 0.01", $"SS ({ss})");
         }
     }
 
@@ -341,10 +341,10 @@ public static class ProjectionPdfReportService
         page.AppendLine($"{rgb} RG {F(thickness)} w");
         for (var index = 0; index < rows.Count; index++)
         {
-            var recordX = left + width * (rows.Count == 1 ? 0.5 : (double)index / (rows.Count - 1));
+            var pointX = left + width * (rows.Count == 1 ? 0.5 : (double)index / (rows.Count - 1));
             var value = selector(rows[index]);
-            var recordY = bottom + height * (Math.Clamp(value / maxValue, 0, 1));
-            page.Append(index == 0 ? F(recordX) + " " + F(recordY) + " m " : F(recordX) + " " + F(recordY) + " l ");
+            var pointY = bottom + height * (Math.Clamp(value / maxValue, 0, 1));
+            page.Append(index == 0 ? F(pointX) + " " + F(pointY) + " m " : F(pointX) + " " + F(pointY) + " l ");
         }
         page.AppendLine("S");
         page.AppendLine("1 w");
@@ -367,11 +367,11 @@ public static class ProjectionPdfReportService
             return;
         }
 
-        var recordX = left + width * (rows.Count == 1 ? 0.5 : (double)index / (rows.Count - 1));
+        var markerX = left + width * (rows.Count == 1 ? 0.5 : (double)index / (rows.Count - 1));
         page.AppendLine($"{rgb} RG 0.8 w");
-        page.AppendLine($"{F(recordX)} {F(bottom)} m {F(recordX)} {F(bottom + height)} l S");
+        page.AppendLine($"{F(markerX)} {F(bottom)} m {F(markerX)} {F(bottom + height)} l S");
         page.AppendLine("1 w");
-        DrawText(page, recordX + 2, bottom + height - 10, 8, "F2", label, rgb);
+        DrawText(page, markerX + 2, bottom + height - 10, 8, "F2", label, rgb);
     }
 
     private static void DrawChartLegend(StringBuilder page, double x, double y)
@@ -395,7 +395,6 @@ public static class ProjectionPdfReportService
     /// </summary>
     private static void DrawFactCardRows(StringBuilder page, IReadOnlyList<ProjectionSnapshotFact> facts, ref double y)
     {
-        const double marginLeft = Margin;
         const double rowGap = 6;
         const double usableWidth = PageWidth - (Margin * 2);
 
@@ -412,7 +411,7 @@ public static class ProjectionPdfReportService
             // Cap the card width so a short row does not stretch across the page.
             cardWidth = Math.Min(cardWidth, 78);
             var totalRowWidth = (rowFacts.Count * cardWidth) + ((rowFacts.Count - 1) * rowGap);
-            var rowStartX = marginLeft + Math.Max(0, (usableWidth - totalRowWidth) / 2);
+            var rowStartX = Margin + Math.Max(0, (usableWidth - totalRowWidth) / 2);
 
             for (var index = 0; index < rowFacts.Count; index++)
             {
@@ -444,8 +443,8 @@ public static class ProjectionPdfReportService
     private static StringBuilder NewPage(string household, string title)
     {
         var page = new StringBuilder();
-        page.AppendLine("0.965 0.973 0.984 rg 0 0 792 612 re f");
-        page.AppendLine("0.086 0.137 0.227 rg 0 535 792 77 re f");
+        page.AppendLine($"0.965 0.973 0.984 rg 0 0 {F(PageWidth)} {F(PageHeight)} re f");
+        page.AppendLine($"0.086 0.137 0.227 rg 0 535 {F(PageWidth)} 77 re f");
         DrawText(page, Margin, PageHeight - 38, 19, "F2", "RETIREMENT PLANNER", "1 1 1");
         DrawText(page, Margin, PageHeight - 62, 9, "F1", $"{Safe(household)}  |  {Safe(title)}  |  Generated {DateTime.Now:d MMM yyyy}", "0.77 0.82 0.88");
         return page;
@@ -505,28 +504,28 @@ public static class ProjectionPdfReportService
         objects[1] = $"<< /Type /Pages /Count {pageObjectNumbers.Count} /Kids [{string.Join(" ", pageObjectNumbers.Select(n => $"{n} 0 R"))}] >>";
 
         using var output = new MemoryStream();
-        WriteAscii(output, "%PDF-1.4\n%âãÏÓ\n");
+        WriteLatin1(output, "%PDF-1.4\n%âãÏÓ\n");
         var offsets = new List<long> { 0 };
         for (var index = 0; index < objects.Count; index++)
         {
             offsets.Add(output.Position);
-            WriteAscii(output, $"{index + 1} 0 obj\n{objects[index]}\nendobj\n");
+            WriteLatin1(output, $"{index + 1} 0 obj\n{objects[index]}\nendobj\n");
         }
 
         var xref = output.Position;
-        WriteAscii(output, $"xref\n0 {objects.Count + 1}\n");
-        WriteAscii(output, "0000000000 65535 f \n");
+        WriteLatin1(output, $"xref\n0 {objects.Count + 1}\n");
+        WriteLatin1(output, "0000000000 65535 f \n");
         foreach (var offset in offsets.Skip(1))
         {
-            WriteAscii(output, $"{offset:0000000000} 00000 n \n");
+            WriteLatin1(output, $"{offset:0000000000} 00000 n \n");
         }
 
-        WriteAscii(output, $"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        WriteLatin1(output, $"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, output.ToArray());
     }
 
-    private static void WriteAscii(Stream stream, string value)
+    private static void WriteLatin1(Stream stream, string value)
     {
         var bytes = Encoding.Latin1.GetBytes(value);
         stream.Write(bytes);

@@ -92,7 +92,7 @@ public static class ProjectionSnapshotBuilder
 
     private static List<ProjectionSnapshotFact> BuildFacts(ProjectionSnapshotAssumptions a)
     {
-        var list = new List<ProjectionSnapshotFact>
+        return new List<ProjectionSnapshotFact>
         {
             Fact("Filing status", a.FilingStatus),
             Fact("Start age", a.StartAge?.ToString(CultureInfo.InvariantCulture) ?? "—"),
@@ -118,8 +118,6 @@ public static class ProjectionSnapshotBuilder
             Fact("ROTH ongoing", a.RothOngoingCount.ToString(CultureInfo.InvariantCulture)),
             Fact("Projected years", a.YearCount.ToString(CultureInfo.InvariantCulture))
         };
-
-        return list;
     }
 
     private static ProjectionSnapshotFact Fact(string label, string value) =>

@@ -341,7 +341,7 @@ public sealed class MainViewModel : ObservableObject
         }
 
         var profile = _vault?.Profile ?? throw new InvalidOperationException("The vault is locked.");
-        profile.SchemaVersion = 10;
+        profile.SchemaVersion = PlannerProfile.CurrentSchemaVersion;
         IsBusy = true;
         try
         {

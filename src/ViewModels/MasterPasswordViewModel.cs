@@ -72,7 +72,7 @@ public sealed class MasterPasswordViewModel : ObservableObject
     private string DisplayPlanName => !string.IsNullOrWhiteSpace(PlanName) ? PlanName : "your plan";
     private string PlanSuffix => !string.IsNullOrWhiteSpace(PlanName) ? " for " + PlanName : string.Empty;
 
-    public int MinimumLength => 16;
+    public int MinimumLength => PasswordPolicy.MinimumLength;
     public string LengthRequirementText => "At least 16 characters";
 
     /// <summary>
@@ -233,7 +233,7 @@ public sealed class MasterPasswordViewModel : ObservableObject
         SecureString? currentPassword = null)
     {
         PasswordLength = password.Length;
-        MeetsLength = password.Length >= 16;
+        MeetsLength = password.Length >= PasswordPolicy.MinimumLength;
         Strength = PasswordPolicy.Estimate(password);
         CurrentPasswordLength = currentPassword?.Length ?? 0;
 
