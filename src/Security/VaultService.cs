@@ -66,7 +66,7 @@ public sealed class VaultService : IDisposable
             {
                 await OpenAsync(BackupPath, password).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is VaultFormatException or InvalidMasterPasswordException)
+            catch (VaultFormatException)
             {
                 throw new VaultFormatException(damaged.Message + " No usable backup was found.", damaged);
             }

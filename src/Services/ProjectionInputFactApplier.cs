@@ -83,21 +83,21 @@ public static class ProjectionInputFactApplier
                 break;
 
             case ProjectionFactKey.YourSalary:
-                profile.Income.PrimaryAnnualSalary = ParseOptionalMoney(raw);
+                profile.Income.PrimaryAnnualSalary = ParseOptionalMoney(raw, profile.Income.PrimaryAnnualSalary);
                 break;
 
             case ProjectionFactKey.SpouseSalary:
                 if (profile.IsMarried)
-                    profile.Income.SpouseAnnualSalary = ParseOptionalMoney(raw);
+                    profile.Income.SpouseAnnualSalary = ParseOptionalMoney(raw, profile.Income.SpouseAnnualSalary);
                 break;
 
             case ProjectionFactKey.YourSs:
-                profile.Income.PrimaryAnnualSocialSecurity = ParseOptionalMoney(raw);
+                profile.Income.PrimaryAnnualSocialSecurity = ParseOptionalMoney(raw, profile.Income.PrimaryAnnualSocialSecurity);
                 break;
 
             case ProjectionFactKey.SpouseSs:
                 if (profile.IsMarried)
-                    profile.Income.SpouseAnnualSocialSecurity = ParseOptionalMoney(raw);
+                    profile.Income.SpouseAnnualSocialSecurity = ParseOptionalMoney(raw, profile.Income.SpouseAnnualSocialSecurity);
                 break;
 
             case ProjectionFactKey.SsStartAge:
@@ -119,12 +119,12 @@ public static class ProjectionInputFactApplier
                 break;
 
             case ProjectionFactKey.YourPension:
-                profile.Income.PrimaryAnnualPension = ParseOptionalMoney(raw);
+                profile.Income.PrimaryAnnualPension = ParseOptionalMoney(raw, profile.Income.PrimaryAnnualPension);
                 break;
 
             case ProjectionFactKey.SpousePension:
                 if (profile.IsMarried)
-                    profile.Income.SpouseAnnualPension = ParseOptionalMoney(raw);
+                    profile.Income.SpouseAnnualPension = ParseOptionalMoney(raw, profile.Income.SpouseAnnualPension);
                 break;
 
             case ProjectionFactKey.PensionStartAge:
@@ -390,11 +390,11 @@ public static class ProjectionInputFactApplier
             amount = plain;
     }
 
-    private static decimal? ParseOptionalMoney(string raw)
+    private static decimal? ParseOptionalMoney(string raw, decimal? current)
     {
         if (IsBlank(raw))
             return null;
-        return TryParseMoney(raw, out decimal value) ? value : null;
+        return TryParseMoney(raw, out decimal value) ? value : current;
     }
 
     private static bool IsBlank(string raw) =>
@@ -412,9 +412,9 @@ public static class ProjectionInputFactApplier
     private static bool TryParsePercent(string raw, out decimal value)
     {
         string normalized = raw.Replace("%", string.Empty, StringComparison.Ordinal).Trim();
-        return decimal.TryParse(normalized, System.Globalization.NumberStyles.Number,
+        return decimal.TryParse(normalized, System.Globalization.NumberStyles.Float,
                    System.Globalization.CultureInfo.InvariantCulture, out value)
-               || decimal.TryParse(normalized, System.Globalization.NumberStyles.Number,
+               || decimal.TryParse(normalized, System.Globalization.NumberStyles.Float,
                    System.Globalization.CultureInfo.CurrentCulture, out value);
     }
 

@@ -52,8 +52,9 @@ public static class ProjectionPdfReportService
             "F1",
             rows.Count == 0 ? "No projection rows available." :
                 $"Projected {rows.Count} years starting at age {rows[0].Age}. " +
-                $"Taxable {assumptions.TaxableRetirementBalance:C0} · Non-taxable {assumptions.NonTaxableRetirementBalance:C0} · " +
-                $"Growth {assumptions.InterestPercent:0.0}% · Inflation {assumptions.InflationPercent:0.0}%.",
+                $"Taxable {assumptions.TaxableRetirementBalance.ToString("C0", CultureInfo.GetCultureInfo("en-US"))} | " +
+                $"Non-taxable {assumptions.NonTaxableRetirementBalance.ToString("C0", CultureInfo.GetCultureInfo("en-US"))} | " +
+                $"Growth {assumptions.InterestPercent:0.0}% | Inflation {assumptions.InflationPercent:0.0}%.",
             "0.10 0.14 0.19");
         y -= 22;
         DrawSectionTitle(summaryPage, ref y, "Assumptions & inputs");

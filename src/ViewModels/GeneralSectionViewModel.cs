@@ -40,7 +40,7 @@ public sealed class GeneralSectionViewModel : PlannerSectionViewModel
                 Spouse.IsRequired = value;
                 OnPropertyChanged(nameof(MaritalStatusCaption));
                 OnPropertyChanged(nameof(IsValid));
-                RaiseDirtied();
+                MarkEdited();
             }
         }
     }

@@ -382,14 +382,14 @@ public sealed class MainViewModel : ObservableObject
         if (!EnsureLicenseAllowsUse())
             return;
 
-        if (!ConfirmSaveBeforePlanChange())
-            return;
-
         if (HasOpenPlan && _plan?.Id == plan.Id)
         {
             SelectedSection = General;
             return;
         }
+
+        if (!ConfirmSaveBeforePlanChange())
+            return;
 
         var replacementVault = new VaultService(_catalog.GetVaultPath(plan));
         var owner = System.Windows.Application.Current?.Windows.OfType<System.Windows.Window>()

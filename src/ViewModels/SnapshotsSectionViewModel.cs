@@ -321,7 +321,7 @@ public sealed class SnapshotsSectionViewModel : PlannerSectionViewModel, IProjec
 
             var spouseSsMarker = assumptions.SpouseSocialSecurityStartAge
                                  ?? assumptions.SocialSecurityStartAge;
-            if (assumptions.SpouseSocialSecurity is > 0 || spouseSsMarker is not null)
+            if (assumptions.SpouseSocialSecurity is > 0 && spouseSsMarker is not null)
             {
                 ChartSpouseSocialSecurityLabelAge = spouseSsMarker;
                 ChartSpouseSocialSecurityAxisAge = spouseSsMarker;

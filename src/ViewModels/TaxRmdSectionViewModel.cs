@@ -130,7 +130,7 @@ public sealed class TaxRmdSectionViewModel : PlannerSectionViewModel
             SelectedState = string.IsNullOrWhiteSpace(tax.SelectedState) ? "New York" : tax.SelectedState;
             StateTaxSourceUrl = string.IsNullOrWhiteSpace(tax.StateTaxSourceUrl)
                 || tax.StateTaxSourceUrl.Contains("icalculator.com", StringComparison.OrdinalIgnoreCase)
-                    ? "https://ustax.tools/new-york-tax-brackets-2026/"
+                    ? TaxRmdDataService.DefaultTaxUrlForState(SelectedState)
                     : tax.StateTaxSourceUrl;
 
             if (string.Equals(SelectedState, "New York", StringComparison.OrdinalIgnoreCase))

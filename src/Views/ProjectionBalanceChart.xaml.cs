@@ -22,7 +22,21 @@ public partial class ProjectionBalanceChart : UserControl
     public ProjectionBalanceChart()
     {
         InitializeComponent();
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
     }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (_rowsCollection == null && Rows is INotifyCollectionChanged collection)
+        {
+            _rowsCollection = collection;
+            collection.CollectionChanged += OnRowsCollectionChanged;
+            Redraw();
+        }
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e) => DetachRowsCollection();
 
     public static readonly DependencyProperty RowsProperty = DependencyProperty.Register(
         nameof(Rows),

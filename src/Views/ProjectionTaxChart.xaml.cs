@@ -77,7 +77,21 @@ public partial class ProjectionTaxChart : UserControl
     public ProjectionTaxChart()
     {
         InitializeComponent();
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
     }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (_rowsCollection == null && Rows is INotifyCollectionChanged collection)
+        {
+            _rowsCollection = collection;
+            collection.CollectionChanged += OnRowsCollectionChanged;
+            Redraw();
+        }
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e) => DetachRowsCollection();
 
     public IEnumerable<ProjectionYearRow>? Rows
     {

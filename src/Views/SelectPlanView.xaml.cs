@@ -26,6 +26,10 @@ public partial class SelectPlanView : UserControl
         {
             oldSection.Plans.PropertyChanged -= OnPlansPropertyChanged;
         }
+        else if (e.OldValue is PlanSelectionViewModel oldPlans)
+        {
+            oldPlans.PropertyChanged -= OnPlansPropertyChanged;
+        }
 
         var plans = Plans;
         if (plans != null)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using RetirementPlanner.Models;
 using RetirementPlanner.Services;
 using RetirementPlanner.ViewModels;
@@ -105,14 +106,27 @@ public sealed class ProjectionTests
         facts[2].EditText = "$25,000 @ 67";
         facts[3].EditText = "75";
         facts[4].EditText = "$1";
-
-        ProjectionInputFactApplier.Apply(facts, profile);
+        profile.Income.PrimaryAnnualSalary = 80_000m;
+        var typo = new ProjectionInputFactViewModel(ProjectionFactKey.YourSalary, "Your salary", "$80,000") { EditText = "80,000x" };
+        var decimalComma = new ProjectionInputFactViewModel(ProjectionFactKey.Inflation, "Inflation", "3.0%") { EditText = "2,5%" };
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            ProjectionInputFactApplier.Apply(facts.Append(typo).Append(decimalComma), profile);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         Assert.Equal(new decimal?[] { 250_000m, 100_000m, 50_000m, 150_000m }, profile.FinancialAssets.Select(asset => asset.Value));
         Assert.Equal(new decimal?[] { 5_000m, 6_000m }, profile.Expenses.Select(expense => expense.Amount));
         Assert.Equal(25_000m, profile.InitialTaxableWithdrawalAmount);
         Assert.Equal(67, profile.InitialTaxableWithdrawalAge);
         Assert.Equal(72, profile.Income.PrimarySocialSecurityStartAge);
+        Assert.Equal(80_000m, profile.Income.PrimaryAnnualSalary);
+        Assert.Equal(2.5m, profile.InflationRatePercent);
     }
 
     [Fact]
@@ -151,6 +165,13 @@ public sealed class ProjectionTests
         reopened.Apply(profile);
         Assert.Empty(profile.ProjectionSnapshots);
         Assert.False(reopened.HasRows);
+
+        profile.IsMarried = true;
+        projection.Refresh();
+        projection.SnapshotName = "Married";
+        projection.SnapshotCommand.Execute(null);
+        Assert.Equal(72, snapshots.ChartSocialSecurityStartAge);
+        Assert.Null(snapshots.ChartSpouseSocialSecurityLabelAge);
     }
 
     [Fact]

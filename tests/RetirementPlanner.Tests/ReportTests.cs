@@ -67,7 +67,7 @@ public sealed class ReportTests : IDisposable
 
         var text = ReadPdf(path);
         Assert.Contains("Smith Household", text);
-        Assert.Contains("Projected 31 years starting at age 70.", text);
+        Assert.Contains("Projected 31 years starting at age 70. Taxable $500,000 | Non-taxable $100,000 | Growth 4.5% | Inflation 3.0%.", text);
         Assert.Contains("($36,000)", text);
         Assert.True(Regex.Matches(text, @"/Type /Page ").Count >= 5);
     }

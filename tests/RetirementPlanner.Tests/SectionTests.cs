@@ -20,6 +20,7 @@ public sealed class SectionTests
         var dirtied = 0;
         general.Dirtied += (_, _) => dirtied++;
 
+        general.Load(new PlannerProfile { IsMarried = true });
         general.Load(profile);
         Assert.Equal(0, dirtied);
         Assert.Equal("2.5", general.InflationText);

@@ -79,6 +79,12 @@ public sealed class VaultTests
             Assert.Equal("First", recovered.Profile!.Primary.LastName);
         }
 
+        File.WriteAllBytes(_path, new byte[10]);
+        using (var wrong = new VaultService(_path))
+        {
+            await Assert.ThrowsAsync<InvalidMasterPasswordException>(() => wrong.UnlockAsync(Secure(NewPassword)));
+        }
+
         File.WriteAllBytes(_path + ".bak", new byte[10]);
         using var damaged = new VaultService(_path);
         var unlock = new MasterPasswordViewModel(damaged, isFirstRun: false);
